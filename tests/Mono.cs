@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.Json;
 
 namespace Tests
 {
@@ -45,6 +46,9 @@ namespace Tests
                 info.Environment["ambiente"] = ambiente;
             return Process.Start(info);
         }
+
+        /// <summary>One field of a resultado.json, as text.</summary>
+        public static string Field(string json, string name) => JsonDocument.Parse(json).RootElement.GetProperty(name).ToString();
 
         /// <summary>Runs a program to its end and returns what it printed.</summary>
         public static string Run(string exe, string folder, string arguments)

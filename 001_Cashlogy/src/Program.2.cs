@@ -266,9 +266,8 @@ namespace Cashlogy
                     Console.WriteLine(e.ToString());
                     File.WriteAllText(Directory.GetCurrentDirectory() + "\\erro.txt", e.ToString());
                 }
-            }
-            // Sits outside the loop, so the loop keeps polling with no delay between checks.
             Thread.Sleep(500);
+            }
 
             if (System.Diagnostics.Debugger.IsAttached)
             {

@@ -1,0 +1,32 @@
+// Starts one of the plain device stand-ins that the clients are tried against here:
+//   dotnet run --project stubs/Devices -- cashlogy <port>
+using System;
+using System.Threading;
+
+namespace Devices
+{
+    static class Program
+    {
+        static int Main(string[] args)
+        {
+            if (args.Length != 2 || args[0] != "cashlogy")
+            {
+                Console.WriteLine("Uso: Devices cashlogy <porta>");
+                return 1;
+            }
+
+            var device = new CashlogyDevice(int.Parse(args[1]));
+            Console.WriteLine("Cashlogy stand-in listening on 127.0.0.1:{0}; while it accepts cash, type an amount to feed it in.", device.Port);
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                if (int.TryParse(line.Trim(), out int amount))
+                    device.Feed(amount);
+            }
+
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+    }
+}
