@@ -1,5 +1,6 @@
 // Starts one of the plain device stand-ins that the clients are tried against here:
 //   dotnet run --project stubs/Devices -- cashlogy <port>
+//   dotnet run --project stubs/Devices -- cashmatic <port>
 using System;
 using System.Threading;
 
@@ -9,9 +10,14 @@ namespace Devices
     {
         static int Main(string[] args)
         {
+            if (args.Length == 2 && args[0] == "cashmatic")
+            {
+                Console.WriteLine("Cashmatic stand-in listening on 127.0.0.1:{0}.", new CashmaticDevice(int.Parse(args[1])).Port);
+                Thread.Sleep(Timeout.Infinite);
+            }
             if (args.Length != 2 || args[0] != "cashlogy")
             {
-                Console.WriteLine("Uso: Devices cashlogy <porta>");
+                Console.WriteLine("Uso: Devices cashlogy|cashmatic <porta>");
                 return 1;
             }
 
