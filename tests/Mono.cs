@@ -11,18 +11,21 @@ namespace Tests
     static class Mono
     {
         static readonly string Configuration = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent.Name;
+        static readonly string Root = FindRoot();
 
         public static readonly string Cashlogy = Exe("001_Cashlogy", "Cashlogy.exe");
         public static readonly string CashlogyClient = Exe("001_Cashlogy/cashlogyclient", "cashlogyclient.exe");
         public static readonly string Cashmatic = Exe("002_Cashmatic", "Cashmatic.exe");
 
-        static string Exe(string project, string name)
+        static string FindRoot()
         {
             var root = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(root.FullName, "Cashdevices.slnx")))
                 root = root.Parent;
-            return Path.Combine(root.FullName, project, "bin", Configuration, "net48", name);
+            return root.FullName;
         }
+
+        static string Exe(string project, string name) => Path.Combine(Root, project, "bin", Configuration, "net48", name);
 
         public static string NewFolder()
         {

@@ -10,18 +10,20 @@ namespace Devices
     {
         static int Main(string[] args)
         {
-            if (args.Length == 2 && args[0] == "cashmatic")
-            {
-                Console.WriteLine("Cashmatic stand-in listening on 127.0.0.1:{0}.", new CashmaticDevice(int.Parse(args[1])).Port);
-                Thread.Sleep(Timeout.Infinite);
-            }
-            if (args.Length != 2 || args[0] != "cashlogy")
+            if (args.Length != 2 || (args[0] != "cashlogy" && args[0] != "cashmatic"))
             {
                 Console.WriteLine("Uso: Devices cashlogy|cashmatic <porta>");
                 return 1;
             }
 
-            var device = new CashlogyDevice(int.Parse(args[1]));
+            int port = int.Parse(args[1]);
+            if (args[0] == "cashmatic")
+            {
+                Console.WriteLine("Cashmatic stand-in listening on 127.0.0.1:{0}.", new CashmaticDevice(port).Port);
+                Thread.Sleep(Timeout.Infinite);
+            }
+
+            var device = new CashlogyDevice(port);
             Console.WriteLine("Cashlogy stand-in listening on 127.0.0.1:{0}; while it accepts cash, type an amount to feed it in.", device.Port);
 
             string line;
