@@ -63,7 +63,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SessionWithADevChargeThenExit()
+        public void SessionWithADevChargeAndAReconnectThenExit()
         {
             using var client = new Client(ambiente: "dev");
 
@@ -78,6 +78,10 @@ namespace Tests
             Assert.Equal("500", Mono.Field(charge, "Recebe"));
             Assert.Equal("0", Mono.Field(charge, "Troco"));
             Assert.Contains("#C#1#1#500#0#0#0#0#1#0#0#0#", client.Read("logs_cashlogy.txt"));
+
+            client.Send("close_socket", answer: null);
+            client.Send("connect", answer: null);
+            Assert.Equal("0", Mono.Field(client.Send("init"), "comando"));
 
             Assert.Equal("0", Mono.Field(client.Send("close"), "comando"));
             client.Send("exit", answer: null);

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Devices;
 using Xunit;
@@ -38,6 +39,21 @@ namespace Tests
         public void CommandAnsweredWithItsCode(string command, string code)
         {
             Assert.Equal(code, Send(command));
+        }
+
+        [Fact]
+        public void FramesAreSignedWithTheKeyInCashmaticExeConfig()
+        {
+            Environment.SetEnvironmentVariable("CASHMATIC_PASSWORD", "another_password");
+            var other = new CashmaticDevice(0);
+            Environment.SetEnvironmentVariable("CASHMATIC_PASSWORD", null);
+            string exe = Path.Combine(folder, "Cashmatic.exe");
+            File.Copy(Mono.Cashmatic, exe);
+            File.WriteAllText(exe + ".config", File.ReadAllText(Mono.Cashmatic + ".config").Replace("password_di_24_caratteri", "another_password"));
+
+            Mono.Run(exe, folder, "127.0.0.1 " + other.Port + " CMD_SYNC");
+
+            Assert.Equal("0x00", File.ReadAllText(Path.Combine(folder, "resultado_cashmatic.txt")));
         }
 
         [Fact]

@@ -25,8 +25,8 @@ namespace Cashlogy
         private static string COMMAND_FILE = Path.Combine(COMMAND_DIRECTORY, "comando.txt");
         private static Socket sender;
         /// <summary>
-        /// Tracks whether "#I#" was sent on the current socket; close() refuses to send "#E#"
-        /// unless it is set.
+        /// Tracks whether "#I#" was answered with "0" on the current socket; close() refuses to
+        /// send "#E#" unless it is set.
         /// </summary>
         public static bool isInitialized = false;
 
@@ -78,9 +78,7 @@ namespace Cashlogy
             File.WriteAllText(Directory.GetCurrentDirectory() + "\\resultado.json", json.ToString());
             Console.WriteLine("resultado: " + resultado);
 
-            // Set even when the reply is an error code, because the reply content is never
-            // checked.
-            isInitialized = true;
+            isInitialized = result[1] == "0";
 
         }
 
@@ -92,12 +90,15 @@ namespace Cashlogy
         {
             try
             {
+                sender?.Close();
                 sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                isInitialized = false;
                 sender.Connect(ip, porta);
                 Console.WriteLine("Conectado ao Socket Cashlogy em {0}:{1}", ip, porta);
             }
             catch (SocketException ex)
             {
+                sender.Close();
                 WriteError("Erro ao conectar ao Socket Cashlogy: " + ex.Message);
             }
         }
@@ -110,8 +111,8 @@ namespace Cashlogy
                 if (sender != null && sender.Connected)
                 {
                     sender.Shutdown(SocketShutdown.Both);
-                    sender.Close();
                 }
+                sender?.Close();
                 Console.WriteLine("Socket fechado com sucesso.");
             }
             catch (Exception ex)
@@ -241,9 +242,7 @@ namespace Cashlogy
                         if (fs == null)
                         {
                             Console.WriteLine("Não foi possível abrir o ficheiro.");
-                            // This leaves Main entirely, ending the polling loop rather than only
-                            // skipping this cycle.
-                            return;
+                            continue;
                         }
 
                         // Lê o conteúdo do arquivo
@@ -333,8 +332,8 @@ namespace Cashlogy
                 codigo = operationNumber,
                 Recebe = result.Length > 3 ? result[2] : null,
                 Troco = result.Length > 3 ? result[3] : null,
-                Status = result.Length > 3 ? result[4] : null,
-                Erro = result.Length > 3 ? result[5] : null,
+                Status = result.Length > 4 ? result[4] : null,
+                Erro = result.Length > 5 ? result[5] : null,
             });
             File.WriteAllText(Directory.GetCurrentDirectory() + "\\resultado.json", json.ToString());
         }
@@ -426,9 +425,9 @@ namespace Cashlogy
                 comando = result[1],
                 Envelopes = result.Length > 3 ? result[2] : null,
                 Tipos_moeda_envelopes = result.Length > 3 ? result[3] : null,
-                Tipos_moedas_entrada = result.Length > 3 ? result[4] : null,
-                RecebeuPapelEnvelope = result.Length > 3 ? result[5] : null,
-                CedulaMV = result.Length > 3 ? result[6] : null
+                Tipos_moedas_entrada = result.Length > 4 ? result[4] : null,
+                RecebeuPapelEnvelope = result.Length > 5 ? result[5] : null,
+                CedulaMV = result.Length > 6 ? result[6] : null
 
             });
             File.WriteAllText(Directory.GetCurrentDirectory() + "\\resultado.json", json.ToString());

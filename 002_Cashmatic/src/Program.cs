@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Security.Cryptography;
 using System.IO;
 
@@ -50,7 +51,7 @@ namespace Cashmatic
 
                 // The HMAC covers address, operation number, length byte and data, but not the
                 // leading 0x02, so these four parts must be signed in exactly this order.
-                Byte[] hmacData = calculate_hmac(Encoding.ASCII.GetBytes(@"password_di_24_caratteri"), new Byte[] { ADDRESS, nOperacao, bufferSend[3] }.Concat(data).ToArray());
+                Byte[] hmacData = calculate_hmac(Encoding.ASCII.GetBytes(ConfigurationManager.AppSettings["CashmaticPassword"]), new Byte[] { ADDRESS, nOperacao, bufferSend[3] }.Concat(data).ToArray());
 
                 bufferSend.AddRange(hmacData);
 
