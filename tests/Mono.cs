@@ -13,9 +13,9 @@ namespace Tests
         static readonly string Configuration = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent.Name;
         static readonly string Root = FindRoot();
 
-        public static readonly string Cashlogy = Exe("001_Cashlogy", "Cashlogy.exe");
-        public static readonly string CashlogyClient = Exe("001_Cashlogy/cashlogyclient", "cashlogyclient.exe");
-        public static readonly string Cashmatic = Exe("002_Cashmatic", "Cashmatic.exe");
+        public static readonly string Cashlogy = Exe("Cashlogy", "Cashlogy.exe");
+        public static readonly string CashlogyClient = Exe("Cashlogy/cashlogyclient", "cashlogyclient.exe");
+        public static readonly string Cashmatic = Exe("Cashmatic", "Cashmatic.exe");
 
         static string FindRoot()
         {

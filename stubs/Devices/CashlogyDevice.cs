@@ -1,5 +1,5 @@
 // A plain stand-in for the Cashlogy cash device, not its software: it answers the '#'-separated
-// messages that 001_Cashlogy's two clients send, in the form they parse, and keeps a cash count.
+// messages that Cashlogy's two clients send, in the form they parse, and keeps a cash count.
 using System;
 using System.Net;
 using System.Net.Sockets;

@@ -1,5 +1,5 @@
 // A plain stand-in for the Cashmatic cash device, not its software: on each connection it reads the one
-// HMAC-signed frame that 002_Cashmatic sends and answers with a frame of the same layout, whose first data
+// HMAC-signed frame that Cashmatic sends and answers with a frame of the same layout, whose first data
 // byte (byte 4, which the client reads) is its result code:
 //   0x00  done
 //   0x01  bad HMAC
