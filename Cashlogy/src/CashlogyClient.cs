@@ -11,7 +11,7 @@ namespace Cashlogy
     /// Long-running client that polls comando.txt every 500 ms, runs one command per file and
     /// writes its reply to resultado.json or erro.txt.
     /// </summary>
-    class Program2
+    class CashlogyClient
     {
         /// <summary>
         /// A single receive buffer is shared by every command; the loop is single-threaded, so only
