@@ -129,22 +129,22 @@ namespace Cashlogy
         static void ProcessarComando(string comando, string ip, int porta)
         {
             string[] palavras = comando.Split('|');
-            string palaveraComando = palavras[0].Trim().ToLower();
-            if (palaveraComando.Equals("init"))
+            string palavraComando = palavras[0].Trim().ToLower();
+            if (palavraComando.Equals("init"))
             {
                 Connect();
             }
-            else if (palaveraComando.Equals("charge"))
+            else if (palavraComando.Equals("charge"))
             {
                 string caixa = palavras[1].Trim();
                 string valor = palavras[2].Trim();
                 Charge(caixa,valor);
             }
-            else if (palaveraComando.Equals("close_socket"))
+            else if (palavraComando.Equals("close_socket"))
             {
                 FecharSocket();
             }
-            else if (palaveraComando.Equals("connect"))
+            else if (palavraComando.Equals("connect"))
             {
                 if (sender == null || !sender.Connected)
                 {
@@ -155,34 +155,34 @@ namespace Cashlogy
                     Console.WriteLine("Já está conectado ao Cashlogy.");
                 }
             }
-            else if (palaveraComando.Equals("close"))
+            else if (palavraComando.Equals("close"))
             {
                 close();
             }
-            else if (palaveraComando.Equals("add_change"))
+            else if (palavraComando.Equals("add_change"))
             {
                 StartAddChange();
             }
 
-            else if (palaveraComando.Equals("stop_acceptance"))
+            else if (palavraComando.Equals("stop_acceptance"))
             {
                 StopAddChange();
             }
 
-            else if (palaveraComando.Equals("see_aumount_accepted"))
+            else if (palavraComando.Equals("see_aumount_accepted"))
             {
                 AmountChargedUntillNow();
             }
 
-            else if (palaveraComando.Equals("back_office"))
+            else if (palavraComando.Equals("back_office"))
             {
                 BackOffice();
             }
-            else if (palaveraComando.Equals("dispense"))
+            else if (palavraComando.Equals("dispense"))
             {
                 Dispense(palavras[1].Trim());
 
-            } else if (palaveraComando.Equals("exit"))
+            } else if (palavraComando.Equals("exit"))
             {
 
                 FecharSocket();
@@ -303,7 +303,7 @@ namespace Cashlogy
             // other fields are fixed.
             string message = String.Format("#C#{0}#{1}", operationNumber, caixa) + "#" + valor + "#0#0#0#0#1#"+ (isDev ? "0" : "1") +"#0#0#";
 
-            byte[] measgs = Encoding.ASCII.GetBytes(message);
+            byte[] msg = Encoding.ASCII.GetBytes(message);
 
             // Once the log passes about 10 MB it is deleted and restarted instead of being
             // rotated.
@@ -313,7 +313,7 @@ namespace Cashlogy
             }
                 File.AppendAllText(Directory.GetCurrentDirectory() + LOGS_CASHLOGY, string.Format("{0} - {1:dd/MM/yyyy HH:mm:ss} ", message, DateTime.Now) + "\n");
 
-            sender.Send(measgs);
+            sender.Send(msg);
 
             // Receive the response from the remote device.  
             int bytesRec = sender.Receive(bytes);
@@ -323,7 +323,7 @@ namespace Cashlogy
             File.AppendAllText(Directory.GetCurrentDirectory() + LOGS_CASHLOGY, resultado + "\n");
             // Logs the raw bytes of the request as decimal values, e.g. "#C#" becomes "35, 67,
             // 35".
-            File.AppendAllText(Directory.GetCurrentDirectory() + LOGS_CASHLOGY, String.Join(", ", measgs) + "\n\n");
+            File.AppendAllText(Directory.GetCurrentDirectory() + LOGS_CASHLOGY, String.Join(", ", msg) + "\n\n");
 
             var result = resultado.Split('#');
             JObject json = JObject.FromObject(new

@@ -60,10 +60,10 @@ namespace Cashmatic
                 // The check value runs over the same bytes as the HMAC plus the 16 HMAC
                 // characters; poly is passed but never used, so the result is the seed XORed with
                 // every byte.
-                Byte gcInt = cal_crc_8_tcp((Byte)bufferorig.Length, bufferorig, 0x55, 0xD5);
+                Byte crc = cal_crc_8_tcp((Byte)bufferorig.Length, bufferorig, 0x55, 0xD5);
                 // The check byte is sent as two uppercase hex characters, e.g. 0x3C becomes '3'
                 // then 'C', followed by ETX.
-                Byte[] lrc = new byte[] { (Byte)("0123456789ABCDEF"[(gcInt >> 4) & 0x0F]), (Byte)("0123456789ABCDEF"[(gcInt & 0x0F)]) };
+                Byte[] lrc = new byte[] { (Byte)("0123456789ABCDEF"[(crc >> 4) & 0x0F]), (Byte)("0123456789ABCDEF"[(crc & 0x0F)]) };
 
                 bufferSend.AddRange(new Byte[] { lrc[0], lrc[1], 0x03 });
 
@@ -158,19 +158,19 @@ namespace Cashmatic
 
         private static Byte[] calculate_hmac(Byte[] password, Byte[] bytes_to_sign)
         {
-            var obj = new HMACSHA256(password);
-            Byte[] baHash = obj.ComputeHash(bytes_to_sign);
-            Byte[] baHashTruché = new Byte[8];
+            var hmac = new HMACSHA256(password);
+            Byte[] baHash = hmac.ComputeHash(bytes_to_sign);
+            Byte[] baHashTruncated = new Byte[8];
             // Only the last 8 of the 32 hash bytes are kept, then sent as 16 uppercase hex
             // characters, high nibble first.
-            Array.Copy(baHash, baHash.Length - 8, baHashTruché, 0, 8);
+            Array.Copy(baHash, baHash.Length - 8, baHashTruncated, 0, 8);
 
             Byte[] val = new Byte[16];
 
             for (int i = 0; i < 8; ++i)
             {
-                val[(i * 2) + 1] = (Byte)("0123456789ABCDEF"[baHashTruché[i] & 0x0F]);
-                val[i * 2] = (Byte)("0123456789ABCDEF"[(baHashTruché[i] >> 4) & 0x0F]);
+                val[(i * 2) + 1] = (Byte)("0123456789ABCDEF"[baHashTruncated[i] & 0x0F]);
+                val[i * 2] = (Byte)("0123456789ABCDEF"[(baHashTruncated[i] >> 4) & 0x0F]);
             }
 
             return val;
