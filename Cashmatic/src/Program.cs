@@ -35,8 +35,6 @@ namespace Cashmatic
                     SocketType.Stream, ProtocolType.Tcp);
                 sender.Connect(remoteEP);
 
-                byte[] msgaaa = Encoding.ASCII.GetBytes("This is a test<EOF>");
-
                 List<Byte> bufferSend = new List<Byte>();
 
                 Byte[] data = getData(args.ElementAtOrDefault(2), args.ElementAtOrDefault(3), args.ElementAtOrDefault(4));
@@ -44,7 +42,7 @@ namespace Cashmatic
                 Byte nOperacao = GetOperationNumber();
 
                 // Frame is STX, address, operation number, a length byte and the data; the length
-                // is offset from ASCII space, so 13 data bytes for a start gives 0x20 + 13 = 0x2D,
+                // is offset from ASCII space, so 14 data bytes for a start gives 0x20 + 14 = 0x2E,
                 // and data longer than 223 bytes would wrap the byte.
                 bufferSend.AddRange(new Byte[] { 0x02, ADDRESS, nOperacao, (Byte)(' ' + data.Length) }); // start of text | address | nOperation | msg length | data
                 bufferSend.AddRange(data);
@@ -67,12 +65,8 @@ namespace Cashmatic
 
                 bufferSend.AddRange(new Byte[] { lrc[0], lrc[1], 0x03 });
 
-                string sHexEncoding = ByteArrayToString(bufferSend.ToArray());
-
-                string hex = BitConverter.ToString(bufferSend.ToArray());
-
                 // Send the data through the socket.  
-                int bytesSent = sender.Send(bufferSend.ToArray());
+                sender.Send(bufferSend.ToArray());
 
 
                 // The next number is stored only after the send succeeds; at 0xFF the increment
@@ -88,7 +82,7 @@ namespace Cashmatic
                 var value = String.Format("0x{0}", BitConverter.ToString(new byte[] { bytes[4] }));
 
                 Console.WriteLine("Echoed test = {0}", value);
-                File.WriteAllText(@Directory.GetCurrentDirectory() + "\\resultado_cashmatic.txt", value);
+                File.WriteAllText(Directory.GetCurrentDirectory() + "\\resultado_cashmatic.txt", value);
                  
                 // Release the socket.  
                 sender.Shutdown(SocketShutdown.Both);
@@ -98,7 +92,7 @@ namespace Cashmatic
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
-                File.WriteAllText(@Directory.GetCurrentDirectory() + "\\erro_cashmatic.txt", e.ToString());
+                File.WriteAllText(Directory.GetCurrentDirectory() + "\\erro_cashmatic.txt", e.ToString());
             }
         }
 
